@@ -78,11 +78,7 @@ namespace TPage
         public Point GetResolutionFromPath()
         {
             System.Drawing.Image image = System.Drawing.Image.FromFile(this.Path);
-            // The point is filled with the DPI of the image, not its pixel width and height.
-            Point point = new Point((int)image.HorizontalResolution, (int)image.VerticalResolution) {
-                X = (int)image.HorizontalResolution,
-                Y = (int)image.VerticalResolution
-            };
+            Point point = new Point(image.Width, image.Height);
             this.Resolution = point;
             return point;
         }

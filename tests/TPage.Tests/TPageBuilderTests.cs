@@ -170,6 +170,15 @@ namespace TPage.Tests
         }
 
         [Fact]
+        public void GetResolutionFromPathGivesThePixelSize()
+        {
+            TextureDefinition texture = new TextureDefinition { Path = this.MakeImage("texture.bmp", 300, 200, Color.Red) };
+
+            Assert.Equal(new Point(300, 200), texture.GetResolutionFromPath());
+            Assert.Equal(new[] { 300, 200 }, texture.GetResolution());
+        }
+
+        [Fact]
         public void DefComparerOrdersByLongerThenShorterSideDescending()
         {
             DefComparer comparer = new DefComparer();
