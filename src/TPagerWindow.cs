@@ -334,8 +334,7 @@ namespace TPage
         public event RoutedEventHandler ButtonClicked = delegate {};
 
         /// <summary>
-        /// PathButton, Generate and Apply all raise this one event. The host tells them apart by
-        /// the sender.
+        /// Generate and Apply both raise this one event. The host tells them apart by the sender.
         /// </summary>
         void Button_ClickEvent(object sender, RoutedEventArgs e)
         {
