@@ -44,14 +44,6 @@ namespace TPage.Tests
             return builder;
         }
 
-        private static Size SizeOf(string path)
-        {
-            using (Image image = Image.FromFile(path))
-            {
-                return image.Size;
-            }
-        }
-
         [Fact]
         public void CreateTPagePacksRotatesAndGrowsThePage()
         {
