@@ -79,6 +79,7 @@ namespace TPage
         {
             System.Drawing.Image image = System.Drawing.Image.FromFile(this.Path);
             Point point = new Point(image.Width, image.Height);
+            image.Dispose();
             this.Resolution = point;
             return point;
         }
@@ -214,6 +215,7 @@ namespace TPage
                 image = System.Drawing.Image.FromFile(curDef.Path);
                 curDef.Resolution.X = Convert.ToInt32(image.Width);
                 curDef.Resolution.Y = Convert.ToInt32(image.Height);
+                image.Dispose();
 
                 // These totals are instance fields and are never reset, so repeated calls keep
                 // adding to them.
@@ -295,11 +297,14 @@ namespace TPage
                 if (td.Rotated) curTextureImage.RotateFlip(RotateFlipType.Rotate90FlipNone);
 
                 graphics.DrawImage(curTextureImage, td.Location.X, td.Location.Y, td.Resolution.X, td.Resolution.Y);
+                graphics.Dispose();
+                curTextureImage.Dispose();
             }
 
             ImageFormat format = GetImageFormat(TextureSavePath);
             image.Save(TextureSavePath, format);
             this.resolution = image.Size;
+            image.Dispose();
             // Efficiency counts only the free rectangles still in the list, so space lost in
             // unused strips is not subtracted.
             this.CalculateEfficiency(spaceList);
@@ -357,6 +362,7 @@ namespace TPage
                 graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                 graphics.DrawImage(imgToExtend, 0, 0, imgToExtend.Width, imgToExtend.Height);
             }
+            imgToExtend.Dispose();
 
             return targetSizeBitmap;
         }
