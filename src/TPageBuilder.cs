@@ -566,12 +566,15 @@ namespace TPage
 
         public static ImageFormat GetImageFormat(string path)
         {
-            // Only .jpg and .tif are recognised; .png, .jpeg and everything else are saved as BMP
-            // regardless of extension.
+            // .jpg, .jpeg, .png and .tif are recognised; everything else is saved as BMP.
             switch (Path.GetExtension(path).ToLower())
             {
                 case ".jpg":
+                case ".jpeg":
                     return ImageFormat.Jpeg;
+
+                case ".png":
+                    return ImageFormat.Png;
 
                 case ".tif":
                     return ImageFormat.Tiff;

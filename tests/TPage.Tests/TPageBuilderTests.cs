@@ -195,7 +195,7 @@ namespace TPage.Tests
         {
             Assert.Equal(ImageFormat.Jpeg, TPageBuilder.GetImageFormat("page.jpg"));
             Assert.Equal(ImageFormat.Tiff, TPageBuilder.GetImageFormat("page.TIF"));
-            Assert.Equal(ImageFormat.Bmp, TPageBuilder.GetImageFormat("page.png"));
+            Assert.Equal(ImageFormat.Bmp, TPageBuilder.GetImageFormat("page.bmp"));
         }
 
         [Fact]
