@@ -426,9 +426,10 @@ namespace TPage
 
         public string GetExtension()
         {
-            // Returns null when there are no extensions. Concatenation treats null as empty, so
+            // Returns null when no extension is selected, as after the list is cleared and
+            // refilled, or when there are none. Concatenation treats null as empty, so
             // GetTPagePath then returns a path with no extension.
-            if (ExtensionCombo.Items.Count == 0)
+            if (ExtensionCombo.SelectedItem == null)
             {
                 return null;
             }
