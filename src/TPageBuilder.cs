@@ -60,14 +60,14 @@ namespace TPage
 
         public void AppendObjectFaceList(int InHandle, int[] InFaceList)
         {
-            ObjectFaces item = new ObjectFaces {
+            ObjectFaces objectFaces = new ObjectFaces {
                 Handle = InHandle
             };
-            foreach (int num in InFaceList)
+            foreach (int face in InFaceList)
             {
-                item.FaceList.Add(num);
+                objectFaces.FaceList.Add(face);
             }
-            this.ObjectFaceList.Add(item);
+            this.ObjectFaceList.Add(objectFaces);
         }
 
         public int[] GetResolution()
@@ -93,43 +93,43 @@ namespace TPage
         /// </summary>
         public int Compare(TextureDefinition a, TextureDefinition b)
         {
-            int num;
-            int num2;
+            int aLongSide;
+            int aShortSide;
             if (a.Resolution.Y > a.Resolution.X)
             {
-                num = a.Resolution.Y;
-                num2 = a.Resolution.X;
+                aLongSide = a.Resolution.Y;
+                aShortSide = a.Resolution.X;
             }
             else
             {
-                num = a.Resolution.X;
-                num2 = a.Resolution.Y;
+                aLongSide = a.Resolution.X;
+                aShortSide = a.Resolution.Y;
             }
-            int num3;
-            int num4;
+            int bLongSide;
+            int bShortSide;
             if (b.Resolution.Y > b.Resolution.X)
             {
-                num3 = b.Resolution.Y;
-                num4 = b.Resolution.X;
+                bLongSide = b.Resolution.Y;
+                bShortSide = b.Resolution.X;
             }
             else
             {
-                num3 = b.Resolution.X;
-                num4 = b.Resolution.Y;
+                bLongSide = b.Resolution.X;
+                bShortSide = b.Resolution.Y;
             }
-            if (num > num3)
+            if (aLongSide > bLongSide)
             {
                 return -1;
             }
-            if (num3 > num)
+            if (bLongSide > aLongSide)
             {
                 return 1;
             }
-            if (num2 > num4)
+            if (aShortSide > bShortSide)
             {
                 return -1;
             }
-            if (num4 > num2)
+            if (bShortSide > aShortSide)
             {
                 return 1;
             }
