@@ -203,7 +203,7 @@ namespace TPage
             // Rounds up to the next power of two by logarithms, e.g. 300 gives 512 and 512 gives
             // 512; a value of 1 gives 1, and zero or negative input has no logarithm and cannot be
             // converted.
-            return Convert.ToInt32(Math.Pow(2.0, Math.Ceiling(Math.Log(Convert.ToDouble(Convert.ToDouble(num))) / Math.Log(2.0))));
+            return Convert.ToInt32(Math.Pow(2.0, Math.Ceiling(Math.Log(Convert.ToDouble(num)) / Math.Log(2.0))));
         }
 
         public void ProcessTextureDefinitionList()
@@ -213,8 +213,8 @@ namespace TPage
             foreach (TextureDefinition curDef in this.TextureDefinitionList)
             {
                 image = System.Drawing.Image.FromFile(curDef.Path);
-                curDef.Resolution.X = Convert.ToInt32(image.Width);
-                curDef.Resolution.Y = Convert.ToInt32(image.Height);
+                curDef.Resolution.X = image.Width;
+                curDef.Resolution.Y = image.Height;
                 image.Dispose();
 
                 // These totals are instance fields and are never reset, so repeated calls keep

@@ -191,10 +191,8 @@ namespace TPage
         {
             OutputResolutions = new ObservableCollection<string>();
             
-            foreach(var num in factors)
+            foreach(var factor in factors)
             {
-                var factor = (double) num;
-
                 // For an input of 1024 x 512 this gives "256 x 128", "512 x 256" and "1024 x 512".
                 // Odd sizes show fractions, so 0.25 × 1023 shows as "255.75".
                 OutputResolutions.Add((factor * InputResolution[0]).ToString()
@@ -363,7 +361,7 @@ namespace TPage
             // so the output list stays empty until the host sets it.
             PreviewIndex = 0;
             // Set last, so the bindings read the values assigned above when they attach.
-            this.DataContext= (this);
+            this.DataContext = this;
         }
         #endregion
 
